@@ -1,10 +1,13 @@
 using System.IO;
+using System.Linq;
 using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Content.PM;
 using Android.Preferences;
 using Android.Widget;
+using Android.Net.Wifi;
+using Pushphone.Models;
 
 namespace Pushphone
 {
@@ -44,6 +47,12 @@ namespace Pushphone
 			}
 
 			AddPreferencesFromResource(Resource.Xml.Preferences);
+
+			// The trusted networks are chosen among the Wi-Fi networks in range.
+			var scanResults = ((WifiManager)GetSystemService(WifiService)).ScanResults;
+			var wifiNetworks = (MultiSelectListPreference)FindPreference("WifiNetworks");
+			wifiNetworks.SetEntries(scanResults.Select(r => r.Ssid).ToArray());
+			wifiNetworks.SetEntryValues(scanResults.Select(r => new WifiNetwork { Ssid = r.Ssid, Bssid = r.Bssid }.ToPreferencesValue()).ToArray());
 
 			// Registered so that each settings change starts or stops the service at once; it is
 			// unregistered in OnDestroy.

@@ -45,6 +45,7 @@ namespace Pushphone
 		private PushphonePhoneStateListener _phoneStateListener;
 		private SmsSentBroadcastReceiver _smsSentBroadcastReceiver;
 		private SmsDeliveredBroadcastReceiver _smsDeliveredBroadcastReceiver;
+		private BatteryBroadcastReceiver _batteryBroadcastReceiver;
 
 		private static string[] PHONE_LOOKUP_PROJECTION = new[]
 		{
@@ -353,6 +354,10 @@ namespace Pushphone
 			{
 				RegisterReceiver(_smsDeliveredBroadcastReceiver = new SmsDeliveredBroadcastReceiver(), new IntentFilter("SMS_DELIVERED"));
 			}
+			if (_batteryBroadcastReceiver == null)
+			{
+				RegisterReceiver(_batteryBroadcastReceiver = new BatteryBroadcastReceiver(), new IntentFilter(Intent.ActionBatteryChanged));
+			}
 
 			var endpoint = (IPEndPoint)HttpListener.LocalEndpoint;
 			_notification.SetContentText("http://" + endpoint.Address + ":" + port);
@@ -418,6 +423,11 @@ namespace Pushphone
 			{
 				UnregisterReceiver(_smsDeliveredBroadcastReceiver);
 				_smsDeliveredBroadcastReceiver = null;
+			}
+			if (_batteryBroadcastReceiver != null)
+			{
+				UnregisterReceiver(_batteryBroadcastReceiver);
+				_batteryBroadcastReceiver = null;
 			}
 		}
 
