@@ -849,6 +849,8 @@ namespace Pushphone
 											photoStream?.Dispose();
 										}
 									}
+									else
+										await new EmptyResponse(this, 404).WriteAsync();
 								}
 							}
 						}
