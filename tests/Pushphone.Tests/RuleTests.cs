@@ -92,13 +92,13 @@ namespace Pushphone.Tests
 		}
 
 		[Fact]
-		public async Task MalformedMessageClosesThatSocketOnly()
+		public async Task MalformedOrOversizedMessageClosesThatSocketOnly()
 		{
 			using var client = await phone.Connect();
-			foreach (var message in new[] { new byte[] { 99 }, new byte[] { 5, 9, 0, 0, 0, 65 }, new byte[] { 7, 255, 255, 255, 255 } })
+			foreach (var message in new[] { new byte[] { 99 }, new byte[] { 5, 9, 0, 0, 0, 65 }, new byte[] { 7, 255, 255, 255, 255 }, new byte[1024 * 1024 + 1] })
 			{
 				using var malformed = await phone.Connect(false);
-				await malformed.SendRaw(message);
+				await malformed.SendRaw(message).ContinueWith(_ => { });
 				await malformed.Closed.WaitAsync(Wait.Timeout);
 				Assert.IsType<double>(await client.Result("getBatteryPercentage"));
 			}
