@@ -76,10 +76,13 @@ namespace Android.OS
 
 		public sealed class WakeLock : Java.Lang.Object
 		{
-			public bool IsHeld { get; private set; }
+			public void Acquire()
+			{
+			}
 
-			public void Acquire() => IsHeld = true;
-			public void Release() => IsHeld = false;
+			public void Release()
+			{
+			}
 		}
 	}
 }
@@ -120,10 +123,13 @@ namespace Android.Net.Wifi
 
 		public sealed class WifiLock : Java.Lang.Object
 		{
-			public bool IsHeld { get; private set; }
+			public void Acquire()
+			{
+			}
 
-			public void Acquire() => IsHeld = true;
-			public void Release() => IsHeld = false;
+			public void Release()
+			{
+			}
 		}
 	}
 
