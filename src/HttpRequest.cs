@@ -145,6 +145,9 @@ namespace Pushphone
 		/// </summary>
 		protected virtual async Task UpgradeToWebSocketAsync(string protocol)
 		{
+			// The frames are read like a body with no length limit: the bytes left in the buffer
+			// first, then the socket's.
+			var frames = new HttpRequestBodyStream(this) { ContentLength = long.MaxValue };
 			var header = new byte[8];
 			var message = new MemoryStream();
 			var messageType = WebSocketFrameType.Continuation;
@@ -152,14 +155,14 @@ namespace Pushphone
 			{
 				while (true)
 				{
-					await ReadExactlyAsync(header, 2);
+					await frames.ReadExactlyAsync(header, 0, 2, _cancellationToken);
 					bool isFinal = (header[0] & 0x80) != 0, isMasked = (header[1] & 0x80) != 0;
 					var frameType = (WebSocketFrameType)(header[0] & 0x0F);
 					ulong length = (ulong)(header[1] & 0x7F);
 					if (126 <= length)
 					{
 						int count = length == 126 ? 2 : 8;
-						await ReadExactlyAsync(header, count);
+						await frames.ReadExactlyAsync(header, 0, count, _cancellationToken);
 						length = 0;
 						for (int i = 0; i < count; i++)
 							length = length << 8 | header[i];
@@ -168,12 +171,12 @@ namespace Pushphone
 					}
 					byte[] maskingKey = null;
 					if (isMasked)
-						await ReadExactlyAsync(maskingKey = new byte[4], 4);
+						await frames.ReadExactlyAsync(maskingKey = new byte[4], 0, 4, _cancellationToken);
 					bool isControl = ((int)frameType & 8) != 0;
 					if (!ShouldAcceptWebSocketFrame(isFinal, frameType, (int)length, maskingKey, isControl ? 0 : (int)message.Length))
 						return;
 					var payload = new byte[length];
-					await ReadExactlyAsync(payload, payload.Length);
+					await frames.ReadExactlyAsync(payload, 0, payload.Length, _cancellationToken);
 					if (isMasked)
 						for (int i = 0; i < payload.Length; i++)
 							payload[i] ^= maskingKey[i & 3];
@@ -226,27 +229,6 @@ namespace Pushphone
 			}
 			catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException || e is OperationCanceledException)
 			{
-			}
-		}
-
-		/// <summary>
-		/// Reads bytes left in the buffer first, then from the socket; throws at the end of the
-		/// connection.
-		/// </summary>
-		async Task ReadExactlyAsync(byte[] bytes, int count)
-		{
-			for (int offset = 0; offset < count; )
-			{
-				if (_bufferPosition == _bufferLength)
-				{
-					_bufferPosition = 0;
-					if ((_bufferLength = await _networkStream.ReadAsync(_buffer, 0, _buffer.Length, _cancellationToken)) == 0)
-						throw new EndOfStreamException();
-				}
-				int length = Math.Min(count - offset, _bufferLength - _bufferPosition);
-				Array.Copy(_buffer, _bufferPosition, bytes, offset, length);
-				_bufferPosition += length;
-				offset += length;
 			}
 		}
 
