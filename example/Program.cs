@@ -27,7 +27,7 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
 		Device.SetCallState(CallState.Offhook, null);
 	else if (words.Length == 2 && words[0] == "call" && words[1] == "idle")
 		Device.SetCallState(CallState.Idle, null);
-	else if (words.Length > 1 && words[0] == "battery" && line.Split(' ', StringSplitOptions.RemoveEmptyEntries) is [_, var level, var scale, var status, var plugged])
+	else if (line.Split(' ', StringSplitOptions.RemoveEmptyEntries) is ["battery", var level, var scale, var status, var plugged])
 		Device.SetBattery(int.Parse(level), int.Parse(scale), int.Parse(status), int.Parse(plugged));
 	else if (words.Length > 0)
 		Console.WriteLine("? set <key> <value> | sms <from> <text> | call ringing <number> | call offhook | call idle | battery <level> <scale> <status> <plugged> | quit");
