@@ -150,6 +150,24 @@ namespace Android.App
 		public void Notify(int id, Notification notification) => Device.Print("[notification " + id + "] " + notification);
 	}
 
+	/// <summary>Hidden, reached through JNI: a mode for each op, uid and package; an op not yet set is MODE_IGNORED (1).</summary>
+	public sealed class AppOpsManager : Java.Lang.Object
+	{
+		readonly Dictionary<(int, int, string), int> _modes = new Dictionary<(int, int, string), int>();
+
+		int checkOp(int op, int uid, string packageName)
+		{
+			lock (_modes)
+				return _modes.GetValueOrDefault((op, uid, packageName), 1);
+		}
+
+		void setMode(int op, int uid, string packageName, int mode)
+		{
+			lock (_modes)
+				_modes[(op, uid, packageName)] = mode;
+		}
+	}
+
 	public sealed class PendingIntent : Java.Lang.Object
 	{
 		Action<Result> _send;

@@ -213,15 +213,11 @@ namespace Android.Telephony
 	{
 		public static SmsManager Default { get; } = new SmsManager();
 
-		/// <summary>Stores the message in the sent box (as Android does for an app that is not the default SMS app), then reports it sent and delivered.</summary>
+		/// <summary>Only sends: reports the message sent and delivered; writing it to the sent box is left to the app.</summary>
 		public void SendTextMessage(string destinationAddress, string scAddress, string text, PendingIntent sentIntent, PendingIntent deliveryIntent)
 		{
 			if (string.IsNullOrEmpty(destinationAddress) || string.IsNullOrEmpty(text))
 				throw new ArgumentException(string.IsNullOrEmpty(text) ? "Invalid message body" : "Invalid destinationAddress");
-			var values = new ContentValues();
-			values.Put("address", destinationAddress);
-			values.Put("body", text);
-			Application.Context.ContentResolver.Insert(Android.Net.Uri.Parse("content://sms/sent"), values);
 			sentIntent?.Send(Result.Ok);
 			deliveryIntent?.Send(Result.Ok);
 		}

@@ -72,6 +72,7 @@ namespace Android.StandIn
 					[Context.TelephonyService] = new TelephonyManager(),
 					[Context.PowerService] = new PowerManager(),
 					[Context.NotificationService] = new NotificationManager(),
+					[Context.AppOpsService] = new AppOpsManager(),
 				};
 				Application.Context = new Application();
 				SetBattery(100, 100, (int)BatteryStatus.Full, (int)BatteryPlugged.Usb);

@@ -100,7 +100,7 @@ namespace Pushphone.Tests
 			Assert.True(Guid.TryParse(guid, out _));
 			Assert.Equal(new object[] { guid, -1.0 }, await client.Event("onSmsSent"));
 			Assert.Equal(new object[] { guid, -1.0 }, await client.Event("onSmsDelivered"));
-			Assert.Equal(2L, phone.Sql("SELECT type FROM sms WHERE address = '+15550108' AND body = 'Sent text'"));
+			Assert.Equal(1L, phone.Sql("SELECT count(*) FROM sms WHERE type = 2 AND address = '+15550108' AND body = 'Sent text'"));
 		}
 
 		[Fact]
