@@ -92,7 +92,7 @@ namespace Pushphone
 
 		/// <summary>
 		/// Returns the next line of the header without its line end, or null at the end of the
-		/// connection; a line must fit in the buffer.
+		/// connection; the buffer grows when a line doesn't fit.
 		/// </summary>
 		async Task<string> ReadLineAsync()
 		{
@@ -112,7 +112,7 @@ namespace Pushphone
 					_bufferPosition = 0;
 				}
 				else if (_bufferLength == _buffer.Length)
-					throw new HttpRequestException("Header line too long");
+					Array.Resize(ref _buffer, _buffer.Length * 2);
 				int count = await _networkStream.ReadAsync(_buffer, _bufferLength, _buffer.Length - _bufferLength, _cancellationToken);
 				if (count == 0)
 					return null;

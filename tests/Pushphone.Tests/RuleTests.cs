@@ -41,6 +41,17 @@ namespace Pushphone.Tests
 		}
 
 		[Fact]
+		public async Task RequestLineLongerThanTheBufferIsRead()
+		{
+			using var client = await phone.Connect();
+			string folder = phone.NewFolder();
+			File.WriteAllText(folder + "/1.txt", "one");
+			string files = Uri.EscapeDataString(System.Text.Json.JsonSerializer.Serialize(Enumerable.Range(0, 300).Select(i => folder + "/missing" + i + ".txt").Append(folder + "/1.txt")));
+			Assert.InRange(files.Length, 30000, 60000);
+			Assert.Equal(new[] { "1.txt:one" }, await WebJobTests.Unzip(await phone.Send("/file-system?files=" + files)));
+		}
+
+		[Fact]
 		public async Task IllegalContentLengthEndsTheConnection()
 		{
 			Assert.Empty(await phone.Raw("GET / HTTP/1.1\r\nContent-Length: ten\r\n\r\n"));

@@ -20,7 +20,7 @@ namespace Pushphone.Tests
 			Assert.Equal(HttpStatusCode.NotModified, (await phone.Send(path, "GET", "If-None-Match", response.Headers.ETag.Tag)).StatusCode);
 		}
 
-		static async Task<IEnumerable<string>> Unzip(HttpResponseMessage response)
+		internal static async Task<IEnumerable<string>> Unzip(HttpResponseMessage response)
 		{
 			using var zip = new ZipArchive(await response.Content.ReadAsStreamAsync());
 			return zip.Entries.Select(e => e.FullName + ":" + new StreamReader(e.Open()).ReadToEnd()).Order().ToArray();
