@@ -109,7 +109,6 @@ namespace Android.Content
 	{
 		ISharedPreferencesEditor PutBoolean(string key, bool value);
 		ISharedPreferencesEditor PutString(string key, string value);
-		ISharedPreferencesEditor PutStringSet(string key, ICollection<string> values);
 		bool Commit();
 	}
 
@@ -206,7 +205,6 @@ namespace Android.Content
 
 			public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
 			public ISharedPreferencesEditor PutString(string key, string value) => Put(key, value);
-			public ISharedPreferencesEditor PutStringSet(string key, ICollection<string> values) => Put(key, values == null ? null : new HashSet<string>(values));
 
 			public bool Commit()
 			{

@@ -102,9 +102,6 @@ namespace Android.Content
 			["com.android.contacts/data/phones"] = ("phones", null, null),
 			["com.android.contacts/phone_lookup/*"] = ("phone_lookup", "number = @arg OR normalized_number = @arg", null),
 			["sms"] = ("sms", null, "date DESC"),
-			["sms/#"] = ("sms", "_id = @arg", null),
-			["sms/inbox"] = ("sms", "type = 1", "date DESC"),
-			["sms/sent"] = ("sms", "type = 2", "date DESC"),
 			["mms-sms/canonical-addresses"] = ("canonical_addresses", null, null),
 			["mms-sms/conversations"] = ("threads", null, "date DESC"),
 			["mms-sms/search"] = ("sms", "instr(lower(body), lower(@arg)) > 0", "date DESC"),
@@ -151,8 +148,7 @@ namespace Android.Content
 		{
 			var row = new Dictionary<string, object>(values._values);
 			string path = string.Join("/", url.Parts);
-			if (path != "sms")
-				row["type"] = path == "sms/inbox" ? 1 : path == "sms/sent" ? 2 : throw new ArgumentException("Unknown URL " + url);
+			row["type"] = path == "sms/inbox" ? 1 : path == "sms/sent" ? 2 : throw new ArgumentException("Unknown URL " + url);
 			using (var connection = PhoneDatabase.Open())
 			using (var command = connection.CreateCommand())
 			{
