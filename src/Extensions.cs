@@ -17,28 +17,49 @@ namespace Pushphone
 
 		public static string GetContentTypeFromExtension(string extension)
 		{
-			return extension?.ToLowerInvariant() switch
+			switch (extension?.ToLowerInvariant())
 			{
-				"html" or "htm" => "text/html",
-				"css" => "text/css",
-				"js" => "text/javascript",
-				"json" => "application/json",
-				"txt" => "text/plain",
-				"png" => "image/png",
-				"jpg" or "jpeg" => "image/jpeg",
-				"gif" => "image/gif",
-				"svg" => "image/svg+xml",
-				"ico" => "image/x-icon",
-				"mp3" => "audio/mpeg",
-				"mp4" => "video/mp4",
-				"wav" => "audio/wav",
-				"ogg" => "audio/ogg",
-				"pdf" => "application/pdf",
-				"zip" => "application/zip",
-				"woff" => "font/woff",
-				"woff2" => "font/woff2",
-				_ => "application/octet-stream",
-			};
+				case "html":
+				case "htm":
+					return "text/html";
+				case "css":
+					return "text/css";
+				case "js":
+					return "text/javascript";
+				case "json":
+					return "application/json";
+				case "txt":
+					return "text/plain";
+				case "png":
+					return "image/png";
+				case "jpg":
+				case "jpeg":
+					return "image/jpeg";
+				case "gif":
+					return "image/gif";
+				case "svg":
+					return "image/svg+xml";
+				case "ico":
+					return "image/x-icon";
+				case "mp3":
+					return "audio/mpeg";
+				case "mp4":
+					return "video/mp4";
+				case "wav":
+					return "audio/wav";
+				case "ogg":
+					return "audio/ogg";
+				case "pdf":
+					return "application/pdf";
+				case "zip":
+					return "application/zip";
+				case "woff":
+					return "font/woff";
+				case "woff2":
+					return "font/woff2";
+				default:
+					return "application/octet-stream";
+			}
 		}
 
 		/// <summary>
