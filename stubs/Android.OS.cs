@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Android.App;
-using Android.Content;
 using Android.Runtime;
 using Android.StandIn;
 
