@@ -36,8 +36,8 @@ namespace Pushphone
 		{
 			var wifiManager = (WifiManager)global::Android.App.Application.Context.GetSystemService("wifi");
 			// WifiManager returns the address as a little-endian int, which matches what the
-			// IPAddress(long) constructor expects.
-			return new IPAddress(wifiManager.ConnectionInfo.IpAddress);
+			// IPAddress(long) constructor expects once read as unsigned.
+			return new IPAddress((uint)wifiManager.ConnectionInfo.IpAddress);
 		}
 
 

@@ -132,12 +132,12 @@ namespace Android.Net.Wifi
 		}
 	}
 
-	/// <summary>As Android: the SSID in double quotes, the IPv4 address (127.0.0.1) as a little-endian int.</summary>
+	/// <summary>As Android: the SSID in double quotes, the IPv4 address (Device.IpAddress) as a little-endian int.</summary>
 	public class WifiInfo : Java.Lang.Object
 	{
 		public string SSID { get; } = Device.Ssid == null ? "<unknown ssid>" : "\"" + Device.Ssid + "\"";
 		public string BSSID { get; } = Device.Ssid == null ? null : Device.Bssid;
-		public int IpAddress { get; } = Device.Ssid == null ? 0 : 0x0100007F;
+		public int IpAddress { get; } = Device.Ssid == null ? 0 : BitConverter.ToInt32(Device.IpAddress.GetAddressBytes());
 	}
 
 	public class ScanResult : Java.Lang.Object

@@ -24,6 +24,8 @@ namespace Android.StandIn
 
 		/// <summary>The Wi-Fi in range and connected (null: none).</summary>
 		public static string Ssid, Bssid;
+		/// <summary>The phone's address on that Wi-Fi.</summary>
+		public static System.Net.IPAddress IpAddress = System.Net.IPAddress.Loopback;
 		public static string SimCountryIso = "us", Model = "Phone", Manufacturer = "Generic";
 
 		/// <summary>Stands for Android's main thread: lifecycle calls, broadcasts and listeners run under it.</summary>

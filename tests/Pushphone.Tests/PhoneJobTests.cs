@@ -21,6 +21,12 @@ namespace Pushphone.Tests
 			int otherPort = Phone.FreePort();
 			try
 			{
+				Device.IpAddress = IPAddress.Parse("127.0.0.200");
+				int mark = phone.Since(0).Length;
+				Device.SetPreference("Enabled", "false");
+				Device.SetPreference("Enabled", "true");
+				Assert.Contains("| http://127.0.0.200:" + phone.Port + " |", phone.Since(mark));
+				Device.IpAddress = IPAddress.Loopback;
 				Device.SetPreference("Enabled", "false");
 				Assert.False(await phone.Answers());
 				Device.SetPreference("Enabled", "true");
