@@ -259,6 +259,9 @@ namespace Pushphone
 		/// </summary>
 		public ContactMetadata GetContactFromAddress(string address)
 		{
+			// A hidden number comes as an empty address, which the phone lookup refuses.
+			if (string.IsNullOrEmpty(address))
+				return null;
 			var uri = Android.Net.Uri.WithAppendedPath(ContactsContract.PhoneLookup.ContentFilterUri, Android.Net.Uri.Encode(address));
 			using (var cursor = ContentResolver.Query(uri, PHONE_LOOKUP_PROJECTION, null, null, null))
 			{

@@ -84,6 +84,8 @@ namespace Pushphone.Tests
 			Assert.Equal("Bob", ((Map)ring[1])["displayName"]);
 			Device.SetCallState(CallState.Ringing, "+15550199");
 			Assert.Equal(new object[] { "+15550199" }, await client.Event("onRing"));
+			Device.SetCallState(CallState.Ringing, "");
+			Assert.Equal(new object[] { "" }, await client.Event("onRing"));
 			Device.SetCallState(CallState.Offhook, null);
 			Assert.Empty(await client.Event("onOffHook"));
 			Device.SetCallState(CallState.Idle, null);
