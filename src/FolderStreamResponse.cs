@@ -68,7 +68,7 @@ namespace Pushphone
 
 		private async Task Zip(ZipOutputStream zipOutputStream, Java.IO.File file, int basePathLength)
 		{
-			foreach (var f in await file.ListFilesAsync())
+			foreach (var f in await file.ListFilesAsync() ?? new Java.IO.File[0])
 			{
 				if (f.IsDirectory)
 				{

@@ -402,7 +402,7 @@ namespace Pushphone
 			if (file.IsDirectory)
 			{
 				bool isEmpty = true;
-				foreach (var child in await file.ListFilesAsync())
+				foreach (var child in await file.ListFilesAsync() ?? new AndroidFile[0])
 					if (isEmpty)
 						isEmpty = await DeleteAsync(child);
 				return isEmpty && file.Delete();

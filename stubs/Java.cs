@@ -47,8 +47,8 @@ namespace Java.IO
 			}
 		}
 
-		/// <summary>The children, or null when this is not a folder.</summary>
-		public Task<File[]> ListFilesAsync() => Task.Run(() => IsDirectory ? Directory.EnumerateFileSystemEntries(Path).Select(p => new File(Path + "/" + System.IO.Path.GetFileName(p))).ToArray() : null);
+		/// <summary>The children, or null when this is not a folder or the app may not read it (it has no root: the owner's read right counts).</summary>
+		public Task<File[]> ListFilesAsync() => Task.Run(() => IsDirectory && System.IO.File.GetUnixFileMode(Path).HasFlag(UnixFileMode.UserRead) ? Directory.EnumerateFileSystemEntries(Path).Select(p => new File(Path + "/" + System.IO.Path.GetFileName(p))).ToArray() : null);
 	}
 
 	public class InputStream : Java.Lang.Object

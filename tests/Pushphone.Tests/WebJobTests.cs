@@ -169,7 +169,8 @@ namespace Pushphone.Tests
 			string folder = phone.NewFolder();
 			File.WriteAllText(folder + "/1.txt", "one");
 			File.WriteAllText(folder + "/2.txt", "two");
-			string files = JsonSerializer.Serialize(new[] { folder + "/1.txt", folder + "/2.txt", folder + "/missing.txt" });
+			File.SetUnixFileMode(Directory.CreateDirectory(folder + "/sub/locked").FullName, UnixFileMode.None);
+			string files = JsonSerializer.Serialize(new[] { folder + "/1.txt", folder + "/sub", folder + "/2.txt", folder + "/missing.txt" });
 			Assert.Equal(new[] { "1.txt:one", "2.txt:two" }, await Unzip(await phone.Send("/file-system?files=" + Uri.EscapeDataString(files))));
 		}
 
