@@ -1245,10 +1245,10 @@ namespace Pushphone
 			string guid = Guid.NewGuid().ToString();
 			var intent = new Intent("SMS_SENT");
 			intent.PutExtra("guid", guid);
-			var sentPendingIntent = PendingIntent.GetBroadcast(service, 0, intent, PendingIntentFlags.UpdateCurrent);
+			var sentPendingIntent = PendingIntent.GetBroadcast(service, guid.GetHashCode(), intent, PendingIntentFlags.UpdateCurrent);
 			var intent2 = new Intent("SMS_DELIVERED");
 			intent2.PutExtra("guid", guid);
-			var deliveredPendingIntent = PendingIntent.GetBroadcast(service, 0, intent2, PendingIntentFlags.UpdateCurrent);
+			var deliveredPendingIntent = PendingIntent.GetBroadcast(service, guid.GetHashCode(), intent2, PendingIntentFlags.UpdateCurrent);
 			smsManager.SendTextMessage(phoneNumber, null, body, sentPendingIntent, deliveredPendingIntent);
 			bool isDefaultSmsApp;
 			try
