@@ -685,6 +685,8 @@ namespace Pushphone
 			var contentResolver = HttpListener._service.ContentResolver;
 			using (Bitmap bitmap = MediaStore.Images.Thumbnails.GetThumbnail(contentResolver, id, ThumbnailKind.MiniKind, null))
 			{
+				if (bitmap == null)
+					return null;
 				MemoryStream memoryStream = new MemoryStream();
 				await bitmap.CompressAsync(Bitmap.CompressFormat.Jpeg, 100, memoryStream);
 				memoryStream.Position = 0;
