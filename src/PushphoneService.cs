@@ -197,6 +197,8 @@ namespace Pushphone
 			{
 				return Start();
 			}
+			// The tasks below keep this listener, since OnDestroy may null the property first.
+			var httpListener = HttpListener;
 
 			if (intent.GetBooleanExtra("smsReceived", false))
 			{
@@ -212,7 +214,7 @@ namespace Pushphone
 					// The contact argument is omitted, not sent as null, when no contact matches.
 					var message = new InvokeMessage("onSmsReceived", contact != null ? new object[] { address, body, timestamp, contact } : new object[] { address, body, timestamp });
 					// Only sockets whose flag is true receive events.
-					await Task.WhenAll(HttpListener._authorizedWebSockets.Where(p => p.Value).Select(p => p.Key.SendObjectToWebSocketAsync(message)));
+					await Task.WhenAll(httpListener._authorizedWebSockets.Where(p => p.Value).Select(p => p.Key.SendObjectToWebSocketAsync(message)));
 				});
 			}
 			else if (intent.GetBooleanExtra("battery", false))
@@ -223,7 +225,7 @@ namespace Pushphone
 					var percentage = intent.GetIntExtra("percentage", -1);
 
 					var message = new InvokeMessage("onBatteryChanged", new object[] { status, percentage });
-					await Task.WhenAll(HttpListener._authorizedWebSockets.Where(p => p.Value).Select(p => p.Key.SendObjectToWebSocketAsync(message)));
+					await Task.WhenAll(httpListener._authorizedWebSockets.Where(p => p.Value).Select(p => p.Key.SendObjectToWebSocketAsync(message)));
 				});
 			}
 			else if (intent.GetBooleanExtra("smsSent", false))
@@ -235,7 +237,7 @@ namespace Pushphone
 					var resultCode = intent.GetIntExtra("resultCode", int.MaxValue);
 
 					var message = new InvokeMessage("onSmsSent", new object[] { guid, resultCode });
-					await Task.WhenAll(HttpListener._authorizedWebSockets.Where(p => p.Value).Select(p => p.Key.SendObjectToWebSocketAsync(message)));
+					await Task.WhenAll(httpListener._authorizedWebSockets.Where(p => p.Value).Select(p => p.Key.SendObjectToWebSocketAsync(message)));
 				});
 			}
 			else if (intent.GetBooleanExtra("smsDelivered", false))
@@ -246,7 +248,7 @@ namespace Pushphone
 					var resultCode = intent.GetIntExtra("resultCode", int.MaxValue);
 
 					var message = new InvokeMessage("onSmsDelivered", new object[] { guid, resultCode });
-					await Task.WhenAll(HttpListener._authorizedWebSockets.Where(p => p.Value).Select(p => p.Key.SendObjectToWebSocketAsync(message)));
+					await Task.WhenAll(httpListener._authorizedWebSockets.Where(p => p.Value).Select(p => p.Key.SendObjectToWebSocketAsync(message)));
 				});
 			}
 
