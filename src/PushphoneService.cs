@@ -390,9 +390,10 @@ namespace Pushphone
 			{
 				_notification.SetSubText(clients + " clients");
 			}
-			_notification.Build().Flags |= NotificationFlags.NoClear;
+			var notification = _notification.Build();
+			notification.Flags |= NotificationFlags.NoClear;
 			var notificationManager = (NotificationManager)GetSystemService(NotificationService);
-			notificationManager.Notify(1, _notification.Build());
+			notificationManager.Notify(1, notification);
 		}
 
 		public override void OnDestroy()
