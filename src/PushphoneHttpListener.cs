@@ -23,8 +23,7 @@ namespace Pushphone
 		internal object _webSocketClientsSynchronizationObject = new object();
 
 		/// <summary>
-		/// Binds to the phone's current WiFi address; the value 4 is passed on to the base
-		/// listener.
+		/// Binds to the phone's current WiFi address, with a backlog of 4 pending connections.
 		/// </summary>
 		public PushphoneHttpListener(PushphoneService service, int port = 8080)
 			: base(GetCurrentIPAddress(), port, 4)
@@ -34,7 +33,7 @@ namespace Pushphone
 
 		static IPAddress GetCurrentIPAddress()
 		{
-			var wifiManager = (WifiManager)global::Android.App.Application.Context.GetSystemService("wifi");
+			var wifiManager = (WifiManager)global::Android.App.Application.Context.GetSystemService(global::Android.Content.Context.WifiService);
 			// WifiManager returns the address as a little-endian int, which matches what the
 			// IPAddress(long) constructor expects once read as unsigned.
 			return new IPAddress((uint)wifiManager.ConnectionInfo.IpAddress);
@@ -63,17 +62,15 @@ namespace Pushphone
 					return true;
 
 				case "172":
-					var next = addrDotPos + 1;
-					addrDotPos = next;
-					int x = Int32.Parse(addrString.Substring(next, addrString.IndexOf('.', addrDotPos) - addrDotPos), CultureInfo.InvariantCulture);
-					if (16 <= x && x <= 31)
+					addrDotPos++;
+					int secondOctet = Int32.Parse(addrString.Substring(addrDotPos, addrString.IndexOf('.', addrDotPos) - addrDotPos), CultureInfo.InvariantCulture);
+					if (16 <= secondOctet && secondOctet <= 31)
 						return true;
 					break;
 
 				case "192":
-					var nexter = addrDotPos + 1;
-					addrDotPos = nexter;
-					return addrString.Substring(nexter, addrString.IndexOf('.', addrDotPos) - addrDotPos) == "168";
+					addrDotPos++;
+					return addrString.Substring(addrDotPos, addrString.IndexOf('.', addrDotPos) - addrDotPos) == "168";
 
 				default:
 					if (IPAddress.IsLoopback(addr))
