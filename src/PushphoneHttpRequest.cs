@@ -751,8 +751,8 @@ namespace Pushphone
 				if (uri == "/")
 				{
 					string eTag = '"' + PushphoneService._versionName + '"';
-					string eTag2;
-					if (headerFields.TryGetValue("If-None-Match", out eTag2) && eTag2 == eTag)
+					string ifNoneMatch;
+					if (headerFields.TryGetValue("If-None-Match", out ifNoneMatch) && ifNoneMatch == eTag)
 					{
 						await new NotModifiedResponse(this).WriteAsync();
 					}
@@ -772,8 +772,8 @@ namespace Pushphone
 				else if (uri.StartsWith("/assets/", StringComparison.OrdinalIgnoreCase))
 				{
 					string eTag = '"' + PushphoneService._versionName + '"';
-					string eTag2;
-					if (headerFields.TryGetValue("If-None-Match", out eTag2) && eTag2 == eTag)
+					string ifNoneMatch;
+					if (headerFields.TryGetValue("If-None-Match", out ifNoneMatch) && ifNoneMatch == eTag)
 					{
 						await new NotModifiedResponse(this).WriteAsync();
 					}
@@ -805,19 +805,19 @@ namespace Pushphone
 							string lookupKey = URLDecoder.Decode(requestLine.Uri.Substring("/contact/".Length, index - "/contact/".Length), "UTF-8");
 							if (requestLine.Uri.Substring(index) == "/photo-thumbnail")
 							{
-								string uri2, eTag;
+								string photoThumbnailUri, eTag;
 								DateTime lastUpdated;
-								if (TryGetPhotoThumbnailDetails(lookupKey, out uri2, out lastUpdated))
+								if (TryGetPhotoThumbnailDetails(lookupKey, out photoThumbnailUri, out lastUpdated))
 								{
 									eTag = '"' + lastUpdated.ToUniversalTime().Ticks.ToString(CultureInfo.InvariantCulture) + '"';
-									string eTag2;
-									if (headerFields.TryGetValue("If-None-Match", out eTag2) && eTag2 == eTag)
+									string ifNoneMatch;
+									if (headerFields.TryGetValue("If-None-Match", out ifNoneMatch) && ifNoneMatch == eTag)
 									{
 										await new NotModifiedResponse(this).WriteAsync();
 									}
 									else
 									{
-										Stream photoThumbnailStream = await GetContactPhotoThumbnailStreamAsync(uri2);
+										Stream photoThumbnailStream = await GetContactPhotoThumbnailStreamAsync(photoThumbnailUri);
 										if (photoThumbnailStream != null)
 										{
 											try
@@ -869,8 +869,8 @@ namespace Pushphone
 						if (TryGetPreviewDetails(uri.Substring("/preview".Length), out id, out dateModified))
 						{
 							string eTag = '"' + dateModified.ToUniversalTime().Ticks.ToString(CultureInfo.InvariantCulture) + '"';
-							string eTag2;
-							if (headerFields.TryGetValue("If-None-Match", out eTag2) && eTag2 == eTag)
+							string ifNoneMatch;
+							if (headerFields.TryGetValue("If-None-Match", out ifNoneMatch) && ifNoneMatch == eTag)
 							{
 								await new NotModifiedResponse(this).WriteAsync();
 							}
@@ -936,8 +936,8 @@ namespace Pushphone
 							using (var file = new AndroidFile(path))
 							{
 								string eTag = '"' + file.LastModified().ToString(CultureInfo.InvariantCulture) + '"';
-								string eTag2;
-								if (headerFields.TryGetValue("If-None-Match", out eTag2) && eTag2 == eTag)
+								string ifNoneMatch;
+								if (headerFields.TryGetValue("If-None-Match", out ifNoneMatch) && ifNoneMatch == eTag)
 								{
 									await new NotModifiedResponse(this).WriteAsync();
 								}
@@ -997,8 +997,8 @@ namespace Pushphone
 				else if (uri.StartsWith("/"))
 				{
 					string eTag = '"' + PushphoneService._versionName + '"';
-					string eTag2;
-					if (headerFields.TryGetValue("If-None-Match", out eTag2) && eTag2 == eTag)
+					string ifNoneMatch;
+					if (headerFields.TryGetValue("If-None-Match", out ifNoneMatch) && ifNoneMatch == eTag)
 					{
 						await new NotModifiedResponse(this).WriteAsync();
 					}
@@ -1218,11 +1218,11 @@ namespace Pushphone
 					thread.Id = cursor.GetLong(0);
 					thread.Date = Serialization._unixEpoch.AddMilliseconds(long.Parse(cursor.GetString(1), NumberStyles.Integer, CultureInfo.InvariantCulture));
 					var recipients = new List<string>();
-					foreach (string rcipientStringId in cursor.GetString(3).Split(' '))
+					foreach (string recipientStringId in cursor.GetString(3).Split(' '))
 					{
 						long recipientId;
 						string address;
-						if (long.TryParse(rcipientStringId, NumberStyles.Integer, CultureInfo.InvariantCulture, out recipientId) && addresses.TryGetValue(recipientId, out address))
+						if (long.TryParse(recipientStringId, NumberStyles.Integer, CultureInfo.InvariantCulture, out recipientId) && addresses.TryGetValue(recipientId, out address))
 							recipients.Add(address);
 					}
 					thread.Recipients = recipients;
@@ -1245,25 +1245,25 @@ namespace Pushphone
 			var smsManager = Android.Telephony.SmsManager.Default;
 			var service = HttpListener._service;
 			string guid = Guid.NewGuid().ToString();
-			var intent = new Intent("SMS_SENT");
-			intent.PutExtra("guid", guid);
-			var sentPendingIntent = PendingIntent.GetBroadcast(service, guid.GetHashCode(), intent, PendingIntentFlags.UpdateCurrent);
-			var intent2 = new Intent("SMS_DELIVERED");
-			intent2.PutExtra("guid", guid);
-			var deliveredPendingIntent = PendingIntent.GetBroadcast(service, guid.GetHashCode(), intent2, PendingIntentFlags.UpdateCurrent);
+			var sentIntent = new Intent("SMS_SENT");
+			sentIntent.PutExtra("guid", guid);
+			var sentPendingIntent = PendingIntent.GetBroadcast(service, guid.GetHashCode(), sentIntent, PendingIntentFlags.UpdateCurrent);
+			var deliveredIntent = new Intent("SMS_DELIVERED");
+			deliveredIntent.PutExtra("guid", guid);
+			var deliveredPendingIntent = PendingIntent.GetBroadcast(service, guid.GetHashCode(), deliveredIntent, PendingIntentFlags.UpdateCurrent);
 			smsManager.SendTextMessage(phoneNumber, null, body, sentPendingIntent, deliveredPendingIntent);
-			bool isDefaultSmsApp;
+			bool isWriteEnabled;
 			try
 			{
-				isDefaultSmsApp = SmsWriteOpUtil.IsWriteEnabled(HttpListener._service);
+				isWriteEnabled = SmsWriteOpUtil.IsWriteEnabled(HttpListener._service);
 			}
 			catch (Exception)
 			{
 				return guid;
 			}
-			if (!isDefaultSmsApp)
-				isDefaultSmsApp = SmsWriteOpUtil.SetWriteEnabled(HttpListener._service, true);
-			if (isDefaultSmsApp)
+			if (!isWriteEnabled)
+				isWriteEnabled = SmsWriteOpUtil.SetWriteEnabled(HttpListener._service, true);
+			if (isWriteEnabled)
 			{
 				var contentValues = new ContentValues();
 				contentValues.Put("address", phoneNumber);
