@@ -1306,7 +1306,7 @@ namespace Pushphone
 				lock (HttpListener._webSocketClientsSynchronizationObject)
 					HttpListener._service.SetClients(++HttpListener._webSocketsCount);
 			});
-			object exception = null;
+			Exception exception = null;
 			try
 			{
 				await base.UpgradeToWebSocketAsync(protocol);
@@ -1327,7 +1327,7 @@ namespace Pushphone
 				HttpListener._service.SetClients(--HttpListener._webSocketsCount);
 			if (exception != null)
 			{
-				ExceptionDispatchInfo.Capture((Exception)exception).Throw();
+				ExceptionDispatchInfo.Capture(exception).Throw();
 			}
 		}
 
