@@ -1196,7 +1196,7 @@ namespace Pushphone
 			// build a dictionary of all canonical addresses
 			var addresses = new Dictionary<long, string>();
 			var contentResolver = HttpListener._service.ContentResolver;
-			var cursor = contentResolver.Query(Android.Net.Uri.Parse("content://mms-sms/canonical-addresses"), null, null, null, null);
+			var cursor = contentResolver.Query(ALL_CANONICAL, null, null, null, null);
 			try
 			{
 				while (cursor.MoveToNext())
