@@ -81,7 +81,7 @@ namespace Pushphone
 		{
 			// Clamp to the bytes left in the body so the next request on the same connection is
 			// not consumed; once the body is exhausted count becomes 0.
-			count = (int)Math.Min((long)count, ContentLength - _position);
+			count = (int)Math.Min(count, ContentLength - _position);
 
 			// Bytes left over in the shared request buffer must be served before touching the
 			// socket, or they would be lost.
@@ -114,7 +114,7 @@ namespace Pushphone
 
 		public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
 		{
-			count = (int)Math.Min((long)count, ContentLength - _position);
+			count = (int)Math.Min(count, ContentLength - _position);
 
 			if (_request._bufferPosition < _request._bufferLength)
 			{
@@ -154,7 +154,7 @@ namespace Pushphone
 			if (_request._bufferPosition < _request._bufferLength)
 			{
 				int count;
-				_position += count = (int)Math.Min((long)(_request._bufferLength - _request._bufferPosition), ContentLength - _position);
+				_position += count = (int)Math.Min(_request._bufferLength - _request._bufferPosition, ContentLength - _position);
 				_request._bufferPosition += count;
 			}
 
@@ -168,7 +168,7 @@ namespace Pushphone
 						return;
 
 					int count;
-					_position += count = (int)Math.Min(ContentLength - _position, (long)_request._bufferLength);
+					_position += count = (int)Math.Min(ContentLength - _position, _request._bufferLength);
 					_request._bufferPosition += count;
 				}
 				while (_position < ContentLength);
