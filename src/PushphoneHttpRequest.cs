@@ -290,12 +290,11 @@ namespace Pushphone
 			if (string.IsNullOrWhiteSpace(wallpaperUri))
 				wallpaperUri = "/assets/dew.jpg";
 
-			var initializationVectors = new InitializationVectors()
+			return new InitializationVectors()
 			{
 				Model = model,
 				WallpaperUri = wallpaperUri,
 			};
-			return initializationVectors;
 		}
 
 		[CallableWebSocketMethod(true)]
